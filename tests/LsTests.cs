@@ -254,4 +254,14 @@ public class LsTests
         Assert.Contains("无资源可提取!", empty.Stdout);
         Assert.False(Directory.Exists(empty.Out));
     }
+
+    [Fact]
+    public void DebugRunOpensTheFolderOfLsExe()
+    {
+        var run = new LsRun().File("a.cpp", """LS("Dup", "one"); LS("Dup", "two");""");
+        run.Launch(Path.Combine(LsRun.RepoRoot, "stubs"), "/t", "/d:" + run.In, "/e:cpp", "/out:" + run.Out);
+
+        Assert.Contains("explorer: " + run.ExeDir, run.Stdout);
+        Assert.Contains("RepeatKey.zh-CN.md", run.Stdout);
+    }
 }
