@@ -7,8 +7,8 @@ namespace ls
     public static class ExtFun
     {
         /// <summary>
-        /// Turns the literal two-character sequences \n and \r into a real line break. Both become
-        /// "\n", so "a\r\nb" becomes "a" followed by two line breaks and then "b".
+        /// Turns the literal two-character sequences \n and \r into a real line feed and carriage
+        /// return, so "a\r\nb" becomes "a", one CR LF line break, then "b".
         /// </summary>
         public static string ReplaceBreakLineChar(this string str)
         {
@@ -19,7 +19,7 @@ namespace ls
             }
             if (newStr.Contains(@"\r"))
             {
-                newStr = newStr.Replace(@"\r", "\n");
+                newStr = newStr.Replace(@"\r", "\r");
             }
             return newStr;
         }

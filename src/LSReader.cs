@@ -109,10 +109,9 @@ namespace ls
                         }
                     }
 
-                    // This check is case-sensitive, unlike the other readers, so a key that
-                    // differs only in case from an existing one throws on Add. A null key also
-                    // throws here.
-                    if (!resDic.Keys.Contains(key))
+                    // Keys are compared without case, as in the other readers, so the first
+                    // spelling seen wins. A null key throws here.
+                    if (!resDic.Keys.Contains(key, StringComparer.OrdinalIgnoreCase))
                     {
                         resDic.Add(key, defaultValue);
                     }

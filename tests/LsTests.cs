@@ -264,4 +264,23 @@ public class LsTests
         Assert.Contains("explorer: " + run.ExeDir, run.Stdout);
         Assert.Contains("RepeatKey.zh-CN.md", run.Stdout);
     }
+
+    [Fact]
+    public void EscapedCarriageReturnBecomesOneLineBreak()
+    {
+        var run = new LsRun().File("a.lua", """LS("Ok", "a\r\nb")""").Start("/e:lua");
+
+        Assert.Equal("a\nb", run.Resx()["Ok"]);
+    }
+
+    [Fact]
+    public void XamlKeysDifferingInCaseKeepTheFirst()
+    {
+        var run = new LsRun()
+            .File("a.xaml", """<Window xmlns:ls="clr-namespace:ls"><ls:LS Key="Hi" DefaultValue="One"/><ls:LS Key="HI" DefaultValue="Two"/></Window>""")
+            .Start("/e:xaml");
+
+        Assert.Equal(new Dictionary<string, string> { ["Hi"] = "One" }, run.Resx());
+        Assert.Contains("**冲突的值：Hi**", run.Report("RepeatKey.zh-CN.md"));
+    }
 }
