@@ -84,7 +84,7 @@ namespace ls
                 if (element.Name.LocalName == "LS")
                 {
                     // A key can be written as an attribute or as a nested LS.Key property element.
-                    // If both are missing, the key stays null.
+                    // If both are missing, the key stays null and the element is skipped.
                     string key = element.Attribute("Key")?.Value;
                     if (key == null)
                     {
@@ -110,14 +110,18 @@ namespace ls
                     }
 
                     // Keys are compared without case, as in the other readers, so the first
-                    // spelling seen wins. A null key throws here.
-                    if (!resDic.Keys.Contains(key, StringComparer.OrdinalIgnoreCase))
+                    // spelling seen wins. An element without a key or default value is skipped,
+                    // as null entries are in resx files.
+                    if (key != null && defaultValue != null)
                     {
-                        resDic.Add(key, defaultValue);
-                    }
+                        if (!resDic.Keys.Contains(key, StringComparer.OrdinalIgnoreCase))
+                        {
+                            resDic.Add(key, defaultValue);
+                        }
 
-                    AddRepeat(file, repeatDic, key, defaultValue);
-                    AddRepeat(file, repeatValueDic, defaultValue, key);
+                        AddRepeat(file, repeatDic, key, defaultValue);
+                        AddRepeat(file, repeatValueDic, defaultValue, key);
+                    }
                 }
 
                 // The walk goes into child elements of every element, including LS elements, so

@@ -162,6 +162,8 @@ public class LsTests
             .File("a.xaml", """
                 <Window xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation" xmlns:ls="clr-namespace:ls">
                   <TextBlock Text="{ls:LS Title, Main &amp; window}" />
+                  <ls:LS Key="NoText"/>
+                  <ls:LS DefaultValue="No key"/>
                   <ls:LS Key="Elem" DefaultValue="Element text"/>
                   <ls:LS>
                     <ls:LS.Key>Prop</ls:LS.Key>
