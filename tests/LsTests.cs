@@ -56,10 +56,13 @@ sealed class LsRun
         if (pathFront != null) info.Environment["PATH"] = pathFront + ":" + info.Environment["PATH"];
         using var process = Process.Start(info)!;
         process.StandardInput.Close();
+        var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEndAsync();
-        Stdout = process.StandardOutput.ReadToEnd();
+        var exited = process.WaitForExit(60000);
+        if (!exited) process.Kill(true);
+        Assert.True(exited);
+        Stdout = output.Result;
         Stderr = error.Result;
-        Assert.True(process.WaitForExit(60000));
         return this;
     }
 
@@ -120,6 +123,7 @@ public class LsTests
             .File("a.h", """#define T LS( "Header" , "From h" )""")
             .File("a.c", """puts(LS("CFile","From c"));""")
             .File("a.cs", """LS("NotCpp","cs")""")
+            .File("b.cpp", "TOOLS" + new string(' ', 40) + ";")
             .Start("/e:cpp");
 
         Assert.Contains("提取结束.", run.Stdout);
@@ -147,6 +151,7 @@ public class LsTests
                 local d = LS([==[Eq]==], [==[level]==])
                 """)
             .File("b.param", """x = LS("Par", "param")""")
+            .File("c.lua", "TOOLS" + new string(' ', 40) + ";")
             .Start("/e:lua");
 
         Assert.Equal(new Dictionary<string, string>
