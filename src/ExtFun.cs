@@ -26,8 +26,8 @@ namespace ls
 
         /// <summary>
         /// Decodes XML entities and line-break character references in extracted text. &amp;amp; is
-        /// replaced after the other entities, so "&amp;amp;lt;" becomes "&amp;lt;" and is not
-        /// decoded a second time.
+        /// replaced last, so "&amp;amp;lt;" and "&amp;amp;#13;" become "&amp;lt;" and "&amp;#13;"
+        /// and are not decoded a second time.
         /// </summary>
         public static string ReplaceEscapeChar(this string str)
         {
@@ -47,10 +47,6 @@ namespace ls
             if (newStr.Contains(@"&apos;"))
             {
                 newStr = newStr.Replace(@"&apos;", @"'");
-            }
-            if (newStr.Contains(@"&amp;"))
-            {
-                newStr = newStr.Replace(@"&amp;", @"&");
             }
             if (newStr.Contains(@"&#13;"))
             {
@@ -79,6 +75,10 @@ namespace ls
             if (newStr.Contains(@"&#x0D;"))
             {
                 newStr = newStr.Replace(@"&#x0D;", "\r");
+            }
+            if (newStr.Contains(@"&amp;"))
+            {
+                newStr = newStr.Replace(@"&amp;", @"&");
             }
 
             return newStr;
