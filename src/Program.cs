@@ -221,17 +221,17 @@ namespace ls
                 //指定提取语言
                 else if (item.StartsWith("/e:"))
                 {
-                    var exclude_ext = item.Replace("/e:", "");
+                    var extensionArg = item.Replace("/e:", "");
                     // "/e:" with nothing after it falls back to resx-only collection.
-                    if (string.IsNullOrEmpty(exclude_ext))
+                    if (string.IsNullOrEmpty(extensionArg))
                     {
                         resxExtensions = new List<string> { "RESX" };
                     }
                     else
                     {
-                        var suffixs = exclude_ext.Split(',');
+                        var suffixes = extensionArg.Split(',');
 
-                        foreach (var suffix in suffixs)
+                        foreach (var suffix in suffixes)
                         {
                             switch (suffix)
                             {
@@ -273,16 +273,16 @@ namespace ls
             #endregion
             // Resx is the default only when no /e: argument was given; naming any group with /e:
             // turns resx collection off unless it was empty.
-            bool flag = false;
+            bool hasExtensionArg = false;
             foreach (var item in args)
             {
                 //是否指定提取语言
                 if (item.StartsWith("/e:"))
                 {
-                    flag = true;
+                    hasExtensionArg = true;
                 }
             }
-            if (!flag)
+            if (!hasExtensionArg)
             {
                 resxExtensions = new List<string> { "RESX" };
             }
@@ -320,7 +320,7 @@ namespace ls
             }
 
 
-            bool hasAllExtensions = false;
+            bool hasNonResxFile = false;
             // Lists every file in the whole tree once; a file whose extension sits in several
             // lists (CS is in both the cs and xml lists) is read by each matching reader in turn.
             var files = Directory.GetFiles(projectPath, "*.*", SearchOption.AllDirectories);
@@ -390,7 +390,7 @@ namespace ls
                 {
                     // Set for any file that is not resx, even when no reader matched it; it
                     // decides below whether the collected strings are written without resx input.
-                    hasAllExtensions = true;
+                    hasNonResxFile = true;
                 }
 
 
@@ -419,7 +419,7 @@ namespace ls
             // Non-short-circuit "&", so both sides are always evaluated; the extracted dictionary
             // is written here only when resx collection is off and at least one non-resx file was
             // seen.
-            if (resxExtensions == null & hasAllExtensions)
+            if (resxExtensions == null & hasNonResxFile)
             {
                 BuildResx();
             }
@@ -450,11 +450,11 @@ namespace ls
 
         private static void BuildRepeatResource()
         {
-            string reportfile = AppDomain.CurrentDomain.BaseDirectory;
+            string reportDir = AppDomain.CurrentDomain.BaseDirectory;
             var repeatKeyName = string.Empty;
             var repeatValueName = string.Empty;
 
-            bool repeatFlag = false;
+            bool mixedLanguages = false;
 
             //重复资源
             if (repeatKeyDic.Count > 0)
@@ -464,7 +464,7 @@ namespace ls
                 // first file in each duplicate entry.
                 if (resourceDic.Count > 0)
                 {
-                    string file = Path.Combine(reportfile, "RepeatKey.zh-CN.md");
+                    string file = Path.Combine(reportDir, "RepeatKey.zh-CN.md");
                     WriteRepeatFile(file, repeatKeyDic, true);
                 }
                 else
@@ -485,12 +485,12 @@ namespace ls
                     {
                         if (languageType[0] != languageType[i])
                         {
-                            repeatFlag = true;
+                            mixedLanguages = true;
                         }
                     }
-                    if (!repeatFlag)
+                    if (!mixedLanguages)
                     {
-                        string file = Path.Combine(reportfile, "RepeatKey." + repeatKeyName + ".md");
+                        string file = Path.Combine(reportDir, "RepeatKey." + repeatKeyName + ".md");
                         WriteRepeatFile(file, repeatKeyDic, true);
                     }
                 }
@@ -502,19 +502,19 @@ namespace ls
             {
                 if (resourceDic.Count > 0)
                 {
-                    string valueFile = Path.Combine(reportfile, "RepeatValue.zh-CN.md");
+                    string valueFile = Path.Combine(reportDir, "RepeatValue.zh-CN.md");
                     WriteRepeatFile(valueFile, repeatValueDic, false);
                 }
                 else
                 {
                     repeatValueName = "RepeatValue." + repeatKeyName + ".md";
-                    string valueFile = Path.Combine(reportfile, repeatValueName);
+                    string valueFile = Path.Combine(reportDir, repeatValueName);
                     WriteRepeatFile(valueFile, repeatValueDic, false);
                 }
             }
         }
 
-        private static void WriteRepeatFile(string file, Dictionary<string, List<RepeatResouce>> dic, bool isMdify)
+        private static void WriteRepeatFile(string file, Dictionary<string, List<RepeatResouce>> dic, bool isKeyReport)
         {
             bool hasContent = false;
             using (StreamWriter sw = new StreamWriter(file))
@@ -542,28 +542,28 @@ namespace ls
                         repeatInfo.AppendLine("|:----------|:-------------|");
 
                         #region 统计数据输出
-                        bool isSame = false;
+                        bool valuesDiffer = false;
                         var currentValue = item.Value[0].Value;
                         foreach (var line in item.Value)
                         {
                             repeatInfo.AppendLine(string.Format("|{0}|{1}|", line.Value, string.Format("{0}", line.FilePath)));
                             // Every value is compared with the first one; any difference marks the
-                            // entry as a conflict. Only key reports (isMdify true) set hasRepeat,
+                            // entry as a conflict. Only key reports (isKeyReport true) set hasRepeat,
                             // which drives the final warning.
                             if (!currentValue.Equals(line.Value))
                             {
                                 //修改Key的值，判断资源是否重复
-                                if (isMdify)
+                                if (isKeyReport)
                                 {
                                     hasRepeat = true;
                                 }
-                                isSame = true;
+                                valuesDiffer = true;
                             }
                         }
 
                         #endregion
 
-                        if (!repeatFilter || isSame)//区分资源数据
+                        if (!repeatFilter || valuesDiffer)//区分资源数据
                         {
                             sw.Write(repeatInfo);
                             hasContent = true;
