@@ -92,7 +92,7 @@ namespace ls
                         {
                             if (ele.Name.LocalName == "LS.Key")
                             {
-                                key = ele.Value?.ToString().Trim();
+                                key = ele.Value.Trim();
                             }
                         }
                     }
@@ -104,7 +104,7 @@ namespace ls
                         {
                             if (ele.Name.LocalName == "LS.DefaultValue")
                             {
-                                defaultValue = ele.Value?.ToString().Trim();
+                                defaultValue = ele.Value.Trim();
                             }
                         }
                     }
@@ -176,7 +176,7 @@ namespace ls
 
         private static string PlcEvaluator(Match match)
         {
-            return (match.ToString().Replace("{", "(#*$123")).Replace("}", "#*$123)");
+            return match.ToString().Replace("{", "(#*$123").Replace("}", "#*$123)");
         }
         #endregion
 
@@ -233,7 +233,7 @@ namespace ls
             }
         }
 
-        private static void ParseXamlAttri(string file, ref Dictionary<string, string> resDic, ref Dictionary<string, List<RepeatResouce>> repeatDic, ref Dictionary<string, List<RepeatResouce>> repeatValueDic, Regex rg, bool isXml = false)
+        private static void ParseXamlAttri(string file, ref Dictionary<string, string> resDic, ref Dictionary<string, List<RepeatResouce>> repeatDic, ref Dictionary<string, List<RepeatResouce>> repeatValueDic, Regex rg)
         {
             string fileData = XElement.Load(file).ToString();
             foreach (Match match in rg.Matches(fileData))
@@ -392,9 +392,8 @@ namespace ls
                         int lastIndex = Path.GetFileNameWithoutExtension(filePath).LastIndexOf('.');
                         string prefixKv = Path.GetFileNameWithoutExtension(filePath).Remove(0, lastIndex + 1);
 
-                        string prefixFile = string.Empty;
                         int lastIndexFile = Path.GetFileNameWithoutExtension(file).LastIndexOf('.');
-                        prefixFile = Path.GetFileNameWithoutExtension(file).Remove(0, lastIndexFile + 1);
+                        string prefixFile = Path.GetFileNameWithoutExtension(file).Remove(0, lastIndexFile + 1);
 
                         if (prefixKv.Equals(prefixFile) && kv.Key.Equals(key, StringComparison.OrdinalIgnoreCase))
                         {

@@ -438,7 +438,7 @@ namespace ls
                 {
                     foreach (var line in resourceDic)
                     {
-                        resx.AddResource(line.Key.ToString(), line.Value.ToString());
+                        resx.AddResource(line.Key, line.Value);
                     }
                 }
             }
@@ -546,7 +546,7 @@ namespace ls
                         var currentValue = item.Value[0].Value;
                         foreach (var line in item.Value)
                         {
-                            repeatInfo.AppendLine(string.Format("|{0}|{1}|", line.Value, string.Format("{0}", line.FilePath)));
+                            repeatInfo.AppendLine(string.Format("|{0}|{1}|", line.Value, line.FilePath));
                             // Every value is compared with the first one; any difference marks the
                             // entry as a conflict. Only key reports (isKeyReport true) set hasRepeat,
                             // which drives the final warning.
