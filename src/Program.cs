@@ -363,7 +363,7 @@ namespace ls
 
                 if (resxExtensions != null && resxExtensions.Contains(format))
                 {
-                    string res = string.Empty;
+                    string lang = string.Empty;
                     try
                     {
                         // Resx files are grouped by the last dot-separated part of the name, e.g.
@@ -373,18 +373,18 @@ namespace ls
                         var index = Path.GetFileNameWithoutExtension(item).LastIndexOf('.');
                         if (index <= 0)
                         { continue; }
-                        res = Path.GetFileNameWithoutExtension(item).Remove(0, index + 1);
+                        lang = Path.GetFileNameWithoutExtension(item).Remove(0, index + 1);
                     }
                     catch
                     {
                         continue;
                     }
 
-                    if (!resxDics.ContainsKey(res))
+                    if (!resxDics.ContainsKey(lang))
                     {
-                        resxDics.Add(res, new List<string>());
+                        resxDics.Add(lang, new List<string>());
                     }
-                    resxDics[res].Add(item);
+                    resxDics[lang].Add(item);
                 }
                 else
                 {
@@ -406,10 +406,10 @@ namespace ls
             // Each language group is merged into its own output file, and the duplicate tables and
             // language list are cleared after each group so one language's reports do not carry
             // into the next.
-            foreach (var res in resxDics.Keys)
+            foreach (var lang in resxDics.Keys)
             {
-                var resFile = fileName + "." + res + ".resx";
-                LSReader.ReadResxResource(Path.Combine(resourcePath, resFile), res, resxDics, ref repeatKeyDic, ref repeatValueDic);
+                var resFile = fileName + "." + lang + ".resx";
+                LSReader.ReadResxResource(Path.Combine(resourcePath, resFile), lang, resxDics, ref repeatKeyDic, ref repeatValueDic);
                 BuildResx();
                 repeatKeyDic.Clear();
                 repeatValueDic.Clear();
